@@ -191,7 +191,8 @@ namespace TCPmailsrvprovider
           }
         }
 
-        tmpStream.Write(currentLine, 0, currentLine.Length);
+        int dot = (currentLine.Length > 0 && currentLine[0] == (byte)'.') ? 1 : 0; // undo the dot-stuffing
+        tmpStream.Write(currentLine, dot, currentLine.Length - dot);
         MessageLen += currentLine.Length;
       }
 

@@ -149,10 +149,10 @@ namespace TCPmailsrvprovider
 
       int PosB = From.IndexOf('<');
       int PosE = From.IndexOf('>');
-      if (((PosB >= 0) && (PosE < 0)) || ((PosE > 0) && (PosB < 0)) || (PosB >= PosE))
+      if (((PosB >= 0) && (PosE < 0)) || ((PosE >= 0) && (PosB < 0)) || (PosB > PosE))
         From = String.Empty;
 
-      if ((PosB > 0) && (PosE > 0))
+      if ((PosB >= 0) && (PosE > 0))
         From = From.Substring(PosB + 1, PosE - PosB - 1);
 
       if (From == String.Empty)
@@ -217,6 +217,8 @@ namespace TCPmailsrvprovider
           if (curLine == null)
             break;
 
+          if (curLine.Length > 0 && curLine[0] == (byte)'.')
+            SendBytes(new byte[] { (byte)'.' }); // dot-stuffing
           SendBytes(curLine);
         }
       }

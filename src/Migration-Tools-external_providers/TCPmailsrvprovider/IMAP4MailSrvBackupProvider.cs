@@ -311,7 +311,7 @@ namespace TCPmailsrvprovider
 
         protected override void DoReadMessage(int MessageNumber, CMailAccount MailAccount, MailBackupWriter dumper)
         {
-            sendCommand(String.Format("FETCH {0} (UID FLAGS RFC822)", MessageNumber + 1));
+            sendCommand(String.Format("FETCH {0} (UID FLAGS BODY.PEEK[])", MessageNumber + 1));
             int rowNum = 0;
             bool endFound = false;
             MemoryStream mailMessageStream = new MemoryStream();
@@ -528,6 +528,7 @@ namespace TCPmailsrvprovider
                 {
                     MailLogger.Warning(string.Format("Cannot create IMAP folder '{0}' [{1}].", folder, exc.Message));
                     folder = "INBOX";
+                    m_currentFolder = findFolder(folder);
                 }
                 if (flags != String.Empty)
                     flags = "(" + flags + ") ";
