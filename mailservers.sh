@@ -54,6 +54,7 @@ namespace inbox {
   separator = .
 }
 pop3_no_flag_updates = yes
+pop3_uidl_format = %g
 service imap-login {
   inet_listener imap {
     port = $IMAP_PORT
