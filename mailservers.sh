@@ -114,8 +114,9 @@ maildir_delivery:
   group = Debian-exim
 CONF
 
-dovecot -c "$W/dovecot.conf"
-exim4 -C "$W/exim.conf" -bd
+# the daemons keep no hold on this script's output
+dovecot -c "$W/dovecot.conf" </dev/null >>"$W/start.log" 2>&1 || { cat "$W/start.log"; exit 1; }
+exim4 -C "$W/exim.conf" -bd </dev/null >>"$W/start.log" 2>&1 || { cat "$W/start.log"; exit 1; }
 for port in "$POP3_PORT" "$IMAP_PORT" "$SMTP_PORT"; do
   for _ in $(seq 100); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.1; done
 done
