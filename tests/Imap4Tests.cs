@@ -39,7 +39,7 @@ namespace TCPmailsrvprovider.Tests
         }
 
         [Fact]
-        public void BacksUpEachFolderWithUidsAndFlagsAndLeavesTheFlags()
+        public void BacksUpEachFolderWithUidsAndFlagsAndLeavesTheFlagsAsTheyWere()
         {
             String subject = Servers.Unique();
             String unread = Servers.Message("carol@example.org", subject, "unread");
@@ -50,10 +50,11 @@ namespace TCPmailsrvprovider.Tests
 
             m_provider.BackupMessages(account("bob"), new MailBackupWriter(folder));
 
+            var stored = Servers.Fetch("bob", subject).OrderBy(m => m.Box == "INBOX").ToList();
             var backedUp = new MailBackupReader(folder).Messages.Where(m => File.ReadAllText(m.BodyPath).Contains(subject))
-                .Select(m => (m.FolderName, m.MailMessageFlagsToString(), File.ReadAllText(m.BodyPath))).ToList();
-            Assert.Equal(new[] { (subject, "\\Seen \\Flagged", flagged), ("INBOX", "", unread) }, backedUp.OrderBy(m => m.FolderName == "INBOX"));
-            Assert.Equal(new[] { (subject, "\\Flagged \\Seen"), ("INBOX", "") }, Servers.Fetch("bob", subject).Select(m => (m.Box, m.Flags)).OrderBy(m => m.Box == "INBOX"));
+                .Select(m => (m.Id, m.FolderName, m.MailMessageFlagsToString(), File.ReadAllText(m.BodyPath))).OrderBy(m => m.FolderName == "INBOX");
+            Assert.Equal(new[] { (stored[0].Uid, subject, "\\Seen \\Flagged", flagged), (stored[1].Uid, "INBOX", "", unread) }, backedUp);
+            Assert.Equal(new[] { (subject, "\\Flagged \\Seen"), ("INBOX", "") }, stored.Select(m => (m.Box, m.Flags)));
         }
 
         [Fact]

@@ -108,16 +108,16 @@ namespace TCPmailsrvprovider.Tests
         }
 
         /// <summary>
-        /// The messages of the user whose subject has Subject in it: box, flags (without \Recent), text with LF line ends, guid
+        /// The messages of the user whose subject has Subject in it: uid, guid, box, flags (without \Recent), text with LF line ends
         /// </summary>
-        public static List<(String Guid, String Box, String Flags, String Text)> Fetch(String User, String Subject)
+        public static List<(String Uid, String Guid, String Box, String Flags, String Text)> Fetch(String User, String Subject)
         {
-            return doveadm("", "fetch", "-u", User, "guid mailbox flags text", "subject", Subject).Split("\f\n")
+            return doveadm("", "fetch", "-u", User, "uid guid mailbox flags text", "subject", Subject).Split("\f\n")
                 .Where(m => m.Length > 0)
                 .Select(m =>
                 {
-                    String[] lines = m.Split('\n', 4);
-                    return (lines[0].Substring(6), lines[1].Substring(9), lines[2].Substring(7).Replace("\\Recent", "").Trim(), lines[3].Substring(6));
+                    String[] lines = m.Split('\n', 5);
+                    return (lines[0].Substring(5), lines[1].Substring(6), lines[2].Substring(9), lines[3].Substring(7).Replace("\\Recent", "").Trim(), lines[4].Substring(6));
                 }).ToList();
         }
 
