@@ -61,7 +61,7 @@ namespace TCPmailsrvprovider.Tests
         public void RestoresIntoItsFolderWithItsFlagsCreatingParentsFirst()
         {
             String subject = Servers.Unique();
-            String text = Servers.Message("carol@example.org", subject, "nested");
+            String text = Servers.Message("carol@example.org", subject, "nested, 8-bit: Grüße");
             MailBackupReader reader = Servers.Store((subject + "<?FolderDelimiter?>sub", CIMAP4MailMessageFlags.Seen | CIMAP4MailMessageFlags.Answered, text));
 
             m_provider.RestoreMessage(account("carol"), reader.Messages[0], reader);
@@ -81,6 +81,18 @@ namespace TCPmailsrvprovider.Tests
                 m_provider.RestoreMessage(account("carol"), message, reader);
 
             Assert.Equal(new[] { "INBOX", subject }, Servers.Fetch("carol", subject).Select(m => m.Box).OrderBy(b => b));
+        }
+
+        [Fact]
+        public void ReportsAnAppendThatTheServerRefusesAndGoesOn()
+        {
+            String subject = Servers.Unique();
+            MailBackupReader reader = Servers.Store(("INBOX", 0, ""), ("INBOX", 0, Servers.Message("carol@example.org", subject, "after")));
+
+            Assert.Throws<MailSrvProviderServerException>(() => m_provider.RestoreMessage(account("carol"), reader.Messages[0], reader));
+            m_provider.RestoreMessage(account("carol"), reader.Messages[1], reader);
+
+            Assert.Single(Servers.Fetch("carol", subject));
         }
     }
 }

@@ -69,7 +69,7 @@ namespace TCPmailsrvprovider.Tests
             {
                 MailMessage message = new MailMessage(Unique()) { MailMessageFlags = m.Flags };
                 message.SetFolderName(m.Folder);
-                message.BodyPath = writer.SaveMailMessageBodyFromStream(null, new MemoryStream(Encoding.ASCII.GetBytes(m.Text)));
+                message.BodyPath = writer.SaveMailMessageBodyFromStream(null, new MemoryStream(Encoding.UTF8.GetBytes(m.Text)));
                 writer.DumpMessage(message);
             }
             return new MailBackupReader(folder);

@@ -28,7 +28,7 @@ namespace TCPmailsrvprovider.Tests
         public void RestoresByDeliveryFromTheFromHeader()
         {
             String subject = Servers.Unique();
-            String[] texts = { Servers.Message("carol@example.org", subject, "first\r\n.dot line"), Servers.Message("<erin@example.org>", subject, "second") };
+            String[] texts = { Servers.Message("carol@example.org", subject, "first\r\n.dot line"), Servers.Message("<erin@example.org>", subject, "second, 8-bit: Grüße") };
             MailBackupReader reader = Servers.Store((null, 0, texts[0]), (null, 0, texts[1]));
 
             foreach (MailMessage message in reader.Messages)

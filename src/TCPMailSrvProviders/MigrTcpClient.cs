@@ -311,6 +311,7 @@ namespace TCPmailsrvprovider
 
         if ((count == -1) || (cnt <= 0))
           return written;
+        count = cnt;
       }
 
       {

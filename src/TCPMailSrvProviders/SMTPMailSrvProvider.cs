@@ -141,7 +141,7 @@ namespace TCPmailsrvprovider
       if (!base.CheckAccount(mailAccount))
         throw new MailSrvProviderAccounException("CheckAccount failed");
 
-      CRfc822Reader rfc822 = new CRfc822Reader(Encoding.ASCII.GetBytes(mailBackupReader.GetMailMessageBodyAsString(mailMessage)));
+      CRfc822Reader rfc822 = new CRfc822Reader(Encoding.Latin1.GetBytes(mailBackupReader.GetMailMessageBodyAsString(mailMessage)));
 
       // From - mandatory!!!
       MailLogger.Debug("Try get From");

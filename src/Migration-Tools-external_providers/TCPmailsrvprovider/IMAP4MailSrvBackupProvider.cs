@@ -177,6 +177,8 @@ namespace TCPmailsrvprovider
                 String answer = ReadLine().Trim();
                 if (answer.StartsWith("+ go ahead"))
                     return;
+                if (answer.StartsWith(currentCommand()))
+                    checkAnswer(answer, true, "Append message.");
                 if ((m_lastGoAhead == null) || (m_lastGoAhead != answer))
                 {
                     m_lastGoAhead = answer;
@@ -535,7 +537,7 @@ namespace TCPmailsrvprovider
                 String mailMessageBody = mailBackupReader.GetMailMessageBodyAsString(mailMessage);
                 sendCommand(String.Format("APPEND {0} {1}{{{2}}}", quoteString(getCurrentFolderName(true)), flags, mailMessageBody.Length));
                 checkGoAhead();
-                CRfc822Reader reader = new CRfc822Reader(Encoding.ASCII.GetBytes(mailMessageBody));
+                CRfc822Reader reader = new CRfc822Reader(Encoding.Latin1.GetBytes(mailMessageBody));
                 reader.BeginRead();
                 Byte[] row;
                 while ((row = reader.ReadByteLine(true, false, false)) != null)

@@ -115,7 +115,10 @@ namespace TCPmailsrvprovider
                     if (!CanCotinueWork(exc))
                         throw;
                     if (exc is MailSrvProviderAccounException)
+                    {
+                        errorCount += MessageCount - i;
                         break;
+                    }
                     errorCount++;
                     i++;
                 }
