@@ -28,7 +28,7 @@ namespace TCPmailsrvprovider.Tests
         public void RestoresByDeliveryFromTheFromHeader()
         {
             String subject = Servers.Unique();
-            String[] texts = { Servers.Message("carol@example.org", subject, "first\r\n.dot line"), Servers.Message("<erin@example.org>", subject, "second, 8-bit: Grüße") };
+            String[] texts = { Servers.Message("carol@example.org", subject, "first\r\n.dot line"), Servers.Message("<erin@example.org>", subject, "second, 8-bit: Grüße, no line end").TrimEnd() };
             MailBackupReader reader = Servers.Store((null, 0, texts[0]), (null, 0, texts[1]));
 
             foreach (MailMessage message in reader.Messages)
@@ -40,7 +40,7 @@ namespace TCPmailsrvprovider.Tests
             Assert.Contains("envelope-from <carol@example.org>", delivered[0]);
             Assert.EndsWith(texts[0].Replace("\r\n", "\n"), delivered[0]);
             Assert.Contains("envelope-from <erin@example.org>", delivered[1]);
-            Assert.EndsWith(texts[1].Replace("\r\n", "\n"), delivered[1]);
+            Assert.EndsWith(texts[1].Replace("\r\n", "\n") + "\n", delivered[1]);
         }
     }
 }

@@ -220,6 +220,8 @@ namespace TCPmailsrvprovider
           if (curLine.Length > 0 && curLine[0] == (byte)'.')
             SendBytes(new byte[] { (byte)'.' }); // dot-stuffing
           SendBytes(curLine);
+          if (curLine.Length > 0 && curLine[curLine.Length - 1] != (byte)'\n')
+            SendLine(String.Empty); // the last line has no line end
         }
       }
       finally
