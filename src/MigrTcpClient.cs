@@ -42,7 +42,7 @@ namespace TCPmailsrvprovider
     /// <summary>
     /// TCP client
     /// </summary>
-    MyTcpClient m_tcpClient;
+    TcpClient m_tcpClient;
 
     /// <summary>
     /// Buffer for recived data
@@ -173,7 +173,7 @@ namespace TCPmailsrvprovider
 
       try
       {
-        m_tcpClient = new MyTcpClient();
+        m_tcpClient = new TcpClient();
         m_tcpClient.Connect(HostName, Port);
         m_tcpClient.SendTimeout = Timeout;
       }
@@ -466,18 +466,4 @@ namespace TCPmailsrvprovider
       }
     }
 	}
-
-  internal class MyTcpClient : TcpClient
-  {
-    public Socket Client
-    {
-      get { return base.Client; }
-    }
-
-
-    public bool Connected
-    {
-      get { return Client.Connected; }
-    }
-  }
 }
