@@ -10,7 +10,7 @@ namespace TCPmailsrvprovider
     {
         const string A_OK = "* OK";
         const string A_PREAUTH = "* PREAUTH";
-        const string A_OK1 = "OK";
+        const string A_TAGGED_OK = "OK";
 
         private List<String> m_folders;
 
@@ -25,7 +25,7 @@ namespace TCPmailsrvprovider
         private CMailAccount m_lastMailAccount;
 
         public IMAP4MailSrvBackupProvider()
-            : base(MailSrvProviderFlags.UseStdLogin | MailSrvProviderFlags.SupportsMessageDump | MailSrvProviderFlags.SupportsRestore, "localhost", 143)
+            : base(MailSrvProviderFlags.UseStdLogin | MailSrvProviderFlags.SupportsMessageDump | MailSrvProviderFlags.SupportsRestore, MigrTcpClient.LOCAL_HOST, MigrTcpClient.STDPORT_IMAP4)
         {
         }
 
@@ -212,7 +212,7 @@ namespace TCPmailsrvprovider
         private bool checkAnswer(String ServerAnswer, bool RaiseError, string InfoMsg)
         {
             String row = ServerAnswer.Replace(" ",String.Empty);
-            String currCommandRowBegin = currentCommand() + A_OK1;
+            String currCommandRowBegin = currentCommand() + A_TAGGED_OK;
             Boolean result = row.StartsWith(currCommandRowBegin);
             if (!result)
                 if (RaiseError)
@@ -329,7 +329,7 @@ namespace TCPmailsrvprovider
                 {
                     try
                     {
-                        System.String s = new String(Encoding.ASCII.GetChars(row));
+                        String s = new String(Encoding.ASCII.GetChars(row));
                         Int32 pos = s.IndexOf("UID", 0, s.Length);
                         if (pos > 0)
                         {
@@ -472,7 +472,7 @@ namespace TCPmailsrvprovider
                 //check connection
                 try
                 {
-                    sendCommand(string.Format("NOOP"));
+                    sendCommand("NOOP");
                     readAnswers("Noop failed!");
                 }
                 catch (Exception E)
